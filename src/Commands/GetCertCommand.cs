@@ -1,0 +1,7 @@
+namespace PkcsApp.Commands
+{
+    public class GetCertCommand
+    {
+        public string type { get; set; }
+    }
+}

@@ -1,0 +1,150 @@
+using IniParser;
+using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
+
+namespace PkcsApp
+{
+    partial class Pkcs11Manager: IDisposable
+    {
+        private static string pkcs11LibraryPath = "";
+        private Pkcs11 pkcs11;
+
+        private static Pkcs11Manager instance = null;
+
+        private Pkcs11Manager()
+        {
+            FileIniDataParser parser = new FileIniDataParser();
+            try{
+            pkcs11LibraryPath = parser.ReadFile("config.ini")["Module"]["path"];
+            } catch(Exception e)
+            {
+                MessageBox.Show("Could not load path to the Module");
+                Environment.Exit(-1);
+
+            }
+            pkcs11 = new Pkcs11(pkcs11LibraryPath, AppType.SingleThreaded);
+        }
+
+        public static Pkcs11Manager getInstance()
+        {
+            if(instance != null)
+            {
+                return instance;
+            }
+            else
+            {
+                instance = new Pkcs11Manager();
+                return instance;
+            }
+            
+        }
+
+        public byte[] signEP(byte[] toSign, byte[] key_id)
+        {
+            byte[] toReturn = null;
+            foreach(var slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent)){
+                using(Session session = slot.OpenSession(SessionType.ReadOnly))
+                {
+                    byte[] pin = null;
+                    session.Login(CKU.CKU_USER, pin);
+                    List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>();
+                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
+                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_SIGN, true));
+                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_ID, key_id));
+                    session.FindObjectsInit(objectAttributes);
+                    List<ObjectHandle> to_sign = session.FindObjects(2);
+                    session.FindObjectsFinal();
+
+                    if (to_sign.Count < 1) { 
+                        session.Logout();
+                        continue; 
+                    }
+
+                    
+                    ObjectHandle handle = to_sign[0];
+
+                    Mechanism mechanism = new Mechanism(CKM.CKM_RSA_PKCS);
+
+                    using (MemoryStream inputStream = new MemoryStream(toSign))
+                    {
+                        toReturn = session.Sign(mechanism, handle, inputStream);
+                    }
+
+                    session.Logout();
+
+
+                }
+            }
+
+            return toReturn;
+        }
+
+        public Dictionary<String, List<Certificate>> getCertificates()
+        {
+            Dictionary<String, List<Certificate>> retVal = new Dictionary<string, List<Certificate>>();
+
+            foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+            {
+                String tokenLabel = slot.GetTokenInfo().Label;
+                retVal.Add(tokenLabel, new List<Certificate>());
+                using (Session session = slot.OpenSession(SessionType.ReadOnly))
+                {
+                    byte[] pin = null;
+                    session.Login(CKU.CKU_USER, pin);
+
+                    //Initializing a search for certificate
+                    List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>();
+                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
+                    session.FindObjectsInit(objectAttributes);
+
+                    //Searching for all certificates represented as a list of ObjectHandles
+                    List<ObjectHandle> certHandleList = session.FindObjects(2);
+                    session.FindObjectsFinal();
+
+                    if (certHandleList.Count < 1) { 
+                        session.Logout();
+                        throw new FormatException();
+                    }
+                    var checkAttributes = new List<CKA> { CKA.CKA_VALUE, CKA.CKA_LABEL, CKA.CKA_ID };
+
+                    //Retriving information for each each of the certificate
+                    foreach (ObjectHandle certHandle in certHandleList)
+                    {
+                        objectAttributes = session.GetAttributeValue(certHandle, checkAttributes);
+                        Certificate cert = new Certificate(objectAttributes[0].GetValueAsByteArray(), tokenLabel, objectAttributes[1].GetValueAsString(), objectAttributes[2].GetValueAsByteArray());
+
+                        retVal[tokenLabel].Add(cert);
+                    }
+                    session.Logout();
+                    
+               }
+            }
+
+            return retVal;
+
+        }
+
+        public Certificate getSigningEPCertificate()
+        {
+            return getCertificates()[CertificateType.SIG_EP].Where(x => x.sign).First();
+        }
+        
+
+        public void Dispose()
+        {
+            if (pkcs11 != null)
+            {
+                pkcs11.Dispose();
+            }
+        }
+    }
+
+}
