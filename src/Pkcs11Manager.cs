@@ -13,7 +13,7 @@ namespace PkcsApp
     partial class Pkcs11Manager: IDisposable
     {
         private static string pkcs11LibraryPath = "";
-        private Pkcs11 pkcs11;
+        private IPkcs11Library pkcs11;
 
         private static Pkcs11Manager instance = null;
 
@@ -28,7 +28,8 @@ namespace PkcsApp
                 Environment.Exit(-1);
 
             }
-            pkcs11 = new Pkcs11(pkcs11LibraryPath, AppType.SingleThreaded);
+            Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
+            pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.SingleThreaded);
         }
 
         public static Pkcs11Manager getInstance()
@@ -49,17 +50,17 @@ namespace PkcsApp
         {
             byte[] toReturn = null;
             foreach(var slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent)){
-                using(Session session = slot.OpenSession(SessionType.ReadOnly))
+                using(ISession session = slot.OpenSession(SessionType.ReadOnly))
                 {
                     byte[] pin = null;
                     session.Login(CKU.CKU_USER, pin);
-                    List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>();
-                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_SIGN, true));
-                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_ID, key_id));
+                    List<IObjectAttribute> objectAttributes = new List<IObjectAttribute>();
+                    objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+                    objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+                    objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, true));
+                    objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, key_id));
                     session.FindObjectsInit(objectAttributes);
-                    List<ObjectHandle> to_sign = session.FindObjects(2);
+                    List<IObjectHandle> to_sign = session.FindObjects(2);
                     session.FindObjectsFinal();
 
                     if (to_sign.Count < 1) { 
@@ -68,9 +69,9 @@ namespace PkcsApp
                     }
 
                     
-                    ObjectHandle handle = to_sign[0];
+                    IObjectHandle handle = to_sign[0];
 
-                    Mechanism mechanism = new Mechanism(CKM.CKM_RSA_PKCS);
+                    IMechanism mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
 
                     using (MemoryStream inputStream = new MemoryStream(toSign))
                     {
@@ -90,23 +91,23 @@ namespace PkcsApp
         {
             Dictionary<String, List<Certificate>> retVal = new Dictionary<string, List<Certificate>>();
 
-            foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+            foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
             {
                 String tokenLabel = slot.GetTokenInfo().Label;
                 retVal.Add(tokenLabel, new List<Certificate>());
-                using (Session session = slot.OpenSession(SessionType.ReadOnly))
+                using (ISession session = slot.OpenSession(SessionType.ReadOnly))
                 {
                     byte[] pin = null;
                     session.Login(CKU.CKU_USER, pin);
 
                     //Initializing a search for certificate
-                    List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>();
-                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
-                    objectAttributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
+                    List<IObjectAttribute> objectAttributes = new List<IObjectAttribute>();
+                    objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                    objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
                     session.FindObjectsInit(objectAttributes);
 
                     //Searching for all certificates represented as a list of ObjectHandles
-                    List<ObjectHandle> certHandleList = session.FindObjects(2);
+                    List<IObjectHandle> certHandleList = session.FindObjects(2);
                     session.FindObjectsFinal();
 
                     if (certHandleList.Count < 1) { 
@@ -116,7 +117,7 @@ namespace PkcsApp
                     var checkAttributes = new List<CKA> { CKA.CKA_VALUE, CKA.CKA_LABEL, CKA.CKA_ID };
 
                     //Retriving information for each each of the certificate
-                    foreach (ObjectHandle certHandle in certHandleList)
+                    foreach (IObjectHandle certHandle in certHandleList)
                     {
                         objectAttributes = session.GetAttributeValue(certHandle, checkAttributes);
                         Certificate cert = new Certificate(objectAttributes[0].GetValueAsByteArray(), tokenLabel, objectAttributes[1].GetValueAsString(), objectAttributes[2].GetValueAsByteArray());
@@ -135,6 +136,11 @@ namespace PkcsApp
         public Certificate getSigningEPCertificate()
         {
             return getCertificates()[CertificateType.SIG_EP].Where(x => x.sign).First();
+        }
+
+        public byte[] signZEP(byte[] hash)
+        {
+            return signEP(hash, getCertificates()[CertificateType.SIG_ZEP].First().ID);
         }
         
 
