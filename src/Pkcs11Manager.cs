@@ -73,10 +73,7 @@ namespace PkcsApp
 
                     IMechanism mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
 
-                    using (MemoryStream inputStream = new MemoryStream(toSign))
-                    {
-                        toReturn = session.Sign(mechanism, handle, inputStream);
-                    }
+                    toReturn = session.Sign(mechanism, handle, toSign);
 
                     session.Logout();
 

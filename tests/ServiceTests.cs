@@ -3,6 +3,8 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -29,6 +31,26 @@ namespace PkcsApp.Tests
             client = service.client;
         }
 
+        // CKM_RSA_PKCS signs what it is given: a SHA-256 RSA signature is made of the DigestInfo-prefixed hash
+        const string digestInfo = "3031300d060960864801650304020105000420";
+        static byte[] digest = SHA256.Create().ComputeHash(new byte[] { 1, 2, 3 });
+        static string digestHex = BitConverter.ToString(digest).Replace("-", "");
+
+        async Task<string> Post(string path, object value)
+        {
+            return await (await client.PostAsJsonAsync(path, value)).Content.ReadAsAsync<string>();
+        }
+
+        static X509Certificate2 Parse(string pem)
+        {
+            return new X509Certificate2(Convert.FromBase64String(HelperFunctions.RemoveBeginEndCert(pem)));
+        }
+
+        static X509KeyUsageFlags KeyUsages(string pem)
+        {
+            return Parse(pem).Extensions.OfType<X509KeyUsageExtension>().Single().KeyUsages;
+        }
+
         [Fact]
         public async Task GetProbesAnswerTheirCommand()
         {
@@ -50,6 +72,38 @@ namespace PkcsApp.Tests
             Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
             Assert.Equal("content-type", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+        }
+
+        [Fact]
+        public async Task GetCertAnswersTheCertificateOfEachType()
+        {
+            Assert.Equal(X509KeyUsageFlags.DigitalSignature, KeyUsages(await Post("api/GetCert", new { type = "SIG_EP" })));
+            Assert.Equal(X509KeyUsageFlags.KeyEncipherment, KeyUsages(await Post("api/GetCert", new { type = "AUTH" })));
+            Assert.Equal(X509KeyUsageFlags.NonRepudiation, KeyUsages(await Post("api/GetCert", new { type = "SIG_ZEP" })));
+            Assert.Equal("Not Found!!!!!!!!!", await Post("api/GetCert", new { type = "UNKNOWN" }));
+        }
+
+        [Theory]
+        [InlineData("SIG_EP", "SIG_EP")]
+        [InlineData("ZEP", "SIG_ZEP")]
+        public async Task SignSignsWithTheKeyOfTheCard(string signatureType, string card)
+        {
+            byte[] signature = Convert.FromBase64String(await Post("api/Sign", new { hash = digestInfo + digestHex, signatureType }));
+            RSA key = Parse(await Post("api/GetCert", new { type = card })).GetRSAPublicKey();
+
+            Assert.True(key.VerifyHash(digest, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        [Fact]
+        public async Task VerifyTellsASignatureOfTheHashByTheCertificate()
+        {
+            string certificate = await Post("api/GetCert", new { type = "SIG_EP" });
+            string signature = await Post("api/Sign", new { hash = digestInfo + digestHex, signatureType = "SIG_EP" });
+            string signatureZEP = await Post("api/Sign", new { hash = digestInfo + digestHex, signatureType = "SIG_ZEP" });
+
+            Assert.Equal("True", await Post("api/Verify", new { hash = digestHex, signature, certificate }));
+            Assert.Equal("False", await Post("api/Verify", new { hash = new string('0', 64), signature, certificate }));
+            Assert.Equal("False", await Post("api/Verify", new { hash = digestHex, signature = signatureZEP, certificate }));
         }
     }
 }
