@@ -1,3 +1,4 @@
+using IniParser;
 using Microsoft.Owin;
 using Owin;
 using System.Web.Http;
@@ -12,9 +13,9 @@ namespace PkcsApp
         // parameter in the WebApp.Start method.
         public void Configuration(IAppBuilder appBuilder)
         {
-            //Add CORS
+            //Add CORS for the origins listed in config.ini
             var config = new HttpConfiguration();
-            var cors = new EnableCorsAttribute("*", "*", "*");
+            var cors = new EnableCorsAttribute(new FileIniDataParser().ReadFile(Config.configFile)["Cors"]["origins"], "*", "*");
             config.EnableCors(cors);
 
             config.Routes.MapHttpRoute(

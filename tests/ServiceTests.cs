@@ -60,18 +60,24 @@ namespace PkcsApp.Tests
         }
 
         [Fact]
-        public async Task CorsPreflightFromAnotherOriginIsAllowed()
+        public async Task CorsPreflightIsAllowedOnlyFromTheOriginsOfConfigIni()
         {
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Options, "api/Sign");
-            request.Headers.Add("Origin", "http://example.org");
-            request.Headers.Add("Access-Control-Request-Method", "POST");
-            request.Headers.Add("Access-Control-Request-Headers", "content-type");
-            HttpResponseMessage response = await client.SendAsync(request);
+            HttpResponseMessage response = await Preflight("http://localhost");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal("http://localhost", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
             Assert.Equal("content-type", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+            Assert.False((await Preflight("http://example.org")).Headers.Contains("Access-Control-Allow-Origin"));
+        }
+
+        async Task<HttpResponseMessage> Preflight(string origin)
+        {
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Options, "api/Sign");
+            request.Headers.Add("Origin", origin);
+            request.Headers.Add("Access-Control-Request-Method", "POST");
+            request.Headers.Add("Access-Control-Request-Headers", "content-type");
+            return await client.SendAsync(request);
         }
 
         [Fact]
