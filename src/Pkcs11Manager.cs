@@ -73,7 +73,8 @@ namespace PkcsApp
 
                     IMechanism mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
 
-                    toReturn = session.Sign(mechanism, handle, toSign);
+                    //CKM_RSA_PKCS signs the bytes it is given: the SHA-256 hash goes in its DigestInfo
+                    toReturn = session.Sign(mechanism, handle, HelperFunctions.HexStringToByte("3031300d060960864801650304020105000420").Concat(toSign).ToArray());
 
                     session.Logout();
 

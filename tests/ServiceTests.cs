@@ -31,8 +31,6 @@ namespace PkcsApp.Tests
             client = service.client;
         }
 
-        // CKM_RSA_PKCS signs what it is given: a SHA-256 RSA signature is made of the DigestInfo-prefixed hash
-        const string digestInfo = "3031300d060960864801650304020105000420";
         static byte[] digest = SHA256.Create().ComputeHash(new byte[] { 1, 2, 3 });
         static string digestHex = BitConverter.ToString(digest).Replace("-", "");
 
@@ -94,7 +92,7 @@ namespace PkcsApp.Tests
         [InlineData("ZEP", "SIG_ZEP")]
         public async Task SignSignsWithTheKeyOfTheCard(string signatureType, string card)
         {
-            byte[] signature = Convert.FromBase64String(await Post("api/Sign", new { hash = digestInfo + digestHex, signatureType }));
+            byte[] signature = Convert.FromBase64String(await Post("api/Sign", new { hash = digestHex, signatureType }));
             RSA key = Parse(await Post("api/GetCert", new { type = card })).GetRSAPublicKey();
 
             Assert.True(key.VerifyHash(digest, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
@@ -104,8 +102,8 @@ namespace PkcsApp.Tests
         public async Task VerifyTellsASignatureOfTheHashByTheCertificate()
         {
             string certificate = await Post("api/GetCert", new { type = "SIG_EP" });
-            string signature = await Post("api/Sign", new { hash = digestInfo + digestHex, signatureType = "SIG_EP" });
-            string signatureZEP = await Post("api/Sign", new { hash = digestInfo + digestHex, signatureType = "SIG_ZEP" });
+            string signature = await Post("api/Sign", new { hash = digestHex, signatureType = "SIG_EP" });
+            string signatureZEP = await Post("api/Sign", new { hash = digestHex, signatureType = "SIG_ZEP" });
 
             Assert.Equal("True", await Post("api/Verify", new { hash = digestHex, signature, certificate }));
             Assert.Equal("False", await Post("api/Verify", new { hash = new string('0', 64), signature, certificate }));
