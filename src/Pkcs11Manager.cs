@@ -105,7 +105,11 @@ namespace PkcsApp
                     session.FindObjectsInit(objectAttributes);
 
                     //Searching for all certificates represented as a list of ObjectHandles
-                    List<IObjectHandle> certHandleList = session.FindObjects(2);
+                    List<IObjectHandle> certHandleList = new List<IObjectHandle>();
+                    for (List<IObjectHandle> found = session.FindObjects(2); found.Count > 0; found = session.FindObjects(2))
+                    {
+                        certHandleList.AddRange(found);
+                    }
                     session.FindObjectsFinal();
 
                     if (certHandleList.Count < 1) { 

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for the smart cards in a reader with a PIN pad: builds stubs/pinpad.c to the module that
 # src/config.ini names, and makes the two cards in SoftHSM once: SIG_EP with a signing (digitalSignature)
-# and an AUTH certificate, SIG_ZEP with a nonRepudiation one, each beside its key, under the PIN PINPAD_PIN.
+# and two keyEncipherment certificates (AUTH), SIG_ZEP with a nonRepudiation one, each beside its key, under
+# the PIN PINPAD_PIN.
 # Needs the packages softhsm2, opensc, libp11-kit-dev and openssl.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -23,6 +24,6 @@ card() # token label, then ID:keyUsage of each key pair
     done
 }
 
-card SIG_EP 01:digitalSignature 02:keyEncipherment
+card SIG_EP 01:digitalSignature 02:keyEncipherment 04:keyEncipherment
 card SIG_ZEP 03:nonRepudiation
 rm -r "$tmp"

@@ -85,6 +85,7 @@ namespace PkcsApp.Tests
             Assert.Equal(X509KeyUsageFlags.KeyEncipherment, KeyUsages(await Post("api/GetCert", new { type = "AUTH" })));
             Assert.Equal(X509KeyUsageFlags.NonRepudiation, KeyUsages(await Post("api/GetCert", new { type = "SIG_ZEP" })));
             Assert.Equal("Not Found!!!!!!!!!", await Post("api/GetCert", new { type = "UNKNOWN" }));
+            Assert.Equal(3, Pkcs11Manager.getInstance().getCertificates()[CertificateType.SIG_EP].Count);
         }
 
         [Theory]
