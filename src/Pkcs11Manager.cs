@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 
@@ -32,6 +33,7 @@ namespace PkcsApp
             pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.SingleThreaded);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Pkcs11Manager getInstance()
         {
             if(instance != null)
@@ -46,6 +48,7 @@ namespace PkcsApp
             
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public byte[] signEP(byte[] toSign, byte[] key_id)
         {
             byte[] toReturn = null;
@@ -85,6 +88,7 @@ namespace PkcsApp
             return toReturn;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public Dictionary<String, List<Certificate>> getCertificates()
         {
             Dictionary<String, List<Certificate>> retVal = new Dictionary<string, List<Certificate>>();
@@ -92,7 +96,10 @@ namespace PkcsApp
             foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
             {
                 String tokenLabel = slot.GetTokenInfo().Label;
-                retVal.Add(tokenLabel, new List<Certificate>());
+                if (!retVal.ContainsKey(tokenLabel))
+                {
+                    retVal.Add(tokenLabel, new List<Certificate>());
+                }
                 using (ISession session = slot.OpenSession(SessionType.ReadOnly))
                 {
                     byte[] pin = null;
@@ -114,7 +121,7 @@ namespace PkcsApp
 
                     if (certHandleList.Count < 1) { 
                         session.Logout();
-                        throw new FormatException();
+                        continue;
                     }
                     var checkAttributes = new List<CKA> { CKA.CKA_VALUE, CKA.CKA_LABEL, CKA.CKA_ID };
 
