@@ -22,7 +22,7 @@ namespace PkcsApp
         {
             FileIniDataParser parser = new FileIniDataParser();
             try{
-            pkcs11LibraryPath = parser.ReadFile("config.ini")["Module"]["path"];
+            pkcs11LibraryPath = parser.ReadFile(Config.configFile)["Module"]["path"];
             } catch(Exception e)
             {
                 MessageBox.Show("Could not load path to the Module");
