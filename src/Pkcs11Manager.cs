@@ -63,16 +63,16 @@ namespace PkcsApp
                     objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, true));
                     objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, key_id));
                     session.FindObjectsInit(objectAttributes);
-                    List<IObjectHandle> to_sign = session.FindObjects(2);
+                    List<IObjectHandle> keyHandleList = session.FindObjects(2);
                     session.FindObjectsFinal();
 
-                    if (to_sign.Count < 1) { 
+                    if (keyHandleList.Count < 1) { 
                         session.Logout();
                         continue; 
                     }
 
                     
-                    IObjectHandle handle = to_sign[0];
+                    IObjectHandle handle = keyHandleList[0];
 
                     IMechanism mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
 
